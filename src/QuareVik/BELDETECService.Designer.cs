@@ -1,0 +1,17 @@
+namespace QuareVik {
+    public partial class BELDETECService : System.ServiceProcess.ServiceBase {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing) {
+            if (disposing && (components != null)) {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent() {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "Service1";
+        }
+    }
+}
