@@ -21,7 +21,7 @@ namespace CYSAREX
             try
             {
                 string strExeFilePath = System.AppDomain.CurrentDomain.BaseDirectory;
-                File.Delete(strExeFilePath + type.Name + ".xml");
+                File.Delete(Path.Combine(strExeFilePath, type.Name + ".xml"));
             }
             catch (System.Exception e)
             {
@@ -42,7 +42,7 @@ namespace CYSAREX
             {
                 var strExeFilePath = System.AppDomain.CurrentDomain.BaseDirectory;
                 var doc = new XmlDocument();
-                doc.Load(strExeFilePath + type.Name + ".xml");
+                doc.Load(Path.Combine(strExeFilePath, type.Name + ".xml"));
                 XElement rootElement = XElement.Load(new XmlNodeReader(doc));
                 var serializer = new XmlSerializer(type);
                 o = serializer.Deserialize(new XmlNodeReader(doc));
@@ -68,7 +68,7 @@ namespace CYSAREX
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.NewLineOnAttributes = true;
-                XmlWriter writer = XmlWriter.Create(strExeFilePath + type.Name + ".xml", settings);
+                XmlWriter writer = XmlWriter.Create(Path.Combine(strExeFilePath, type.Name + ".xml"), settings);
                 serializer.Serialize(writer, o);
                 writer.Close();
             }

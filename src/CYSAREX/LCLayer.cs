@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Timers;
 using System.Globalization;
+using T_S;
 
 namespace CYSAREX
 {
@@ -572,8 +573,8 @@ err_no_response_connection_error=4,
                     else if (t == typeof(String))
                     {
                         string tmp = pair.Value == null ? "" : pair.Value.ToString();
-                        // Strings are sent as UTF-8 bytes, with -1 passed as max_size.
-                        las_msgout_set_param_utf8_string(pair.Key, Encoding.UTF8.GetBytes(tmp), -1);
+                        // Strings are sent as NUL-terminated UTF-8 bytes, with -1 passed as max_size.
+                        las_msgout_set_param_utf8_string(pair.Key, Encoding.UTF8.GetBytes(tmp + "\0"), -1);
                     }
                     else if (t == typeof(string[]))
                     {
@@ -581,7 +582,7 @@ err_no_response_connection_error=4,
                         // empty array adds no items, so the parameter carries no items.
                         string[] sa = (string[])pair.Value;
                         foreach (string item in sa)
-                            las_msgout_add_array_item_utf8_string(pair.Key, Encoding.UTF8.GetBytes(item), -1);
+                            las_msgout_add_array_item_utf8_string(pair.Key, Encoding.UTF8.GetBytes(item + "\0"), -1);
                     }
                     else if (t == typeof(int[]))
                     {
@@ -778,18 +779,18 @@ err_no_response_connection_error=4,
         /// inside a tick that already holds it. It clears the incoming message and re-arms the poll
         /// timer, so every query should get exactly one call to this method.
         /// </summary>
-        public bool SendResponse(AtmAdapterError ErrorCode, String ErrorDesc, Dictionary<String, Object> Params)
+        public bool SendResponse(AtmAdapterError ErrorCode, String ErrorDesc, Dictionary<String, Object> Params = null)
         {
             int res = 0;
 
-            int cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc));
+            int cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
             Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
             // If creating the response returns -1, it is retried once after 100 ms. The second
             // result is only logged, and the parameters and send go ahead either way.
             if (cresp == -1)
             {
                 System.Threading.Thread.Sleep(100);
-                cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc));
+                cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
                 Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
             }
             SetParams(Params);

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using NLog;
 using T_S;
+using CYSAREX;
 using System.Timers;
 using System.Linq;
 
@@ -51,10 +52,9 @@ namespace QuareVik {
             ATMProc.OnDeviceStateChanged += ATMProc_OnDeviceStateChanged;
 
             object obj;
-            Helper.ReadXML(typeof(Configuration), out obj);
             // If the configuration cannot be read, config stays null and the cash level checks are
             // skipped.
-            if (obj != null) config = (Configuration)obj;
+            if (Helper.ReadXML(typeof(Configuration), out obj)) config = (Configuration)obj;
         }
 
         Logger logger = null;

@@ -1,4 +1,5 @@
 using NLog;
+using CYSAREX;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -7,6 +7,7 @@ using System.Net;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using NLog;
+using CYSAREX;
 
 namespace T_S
 {
