@@ -302,13 +302,13 @@ namespace QuareVik {
                                 // vehicle UUID.
                                 if (pcd.turn_uuid == GData.Turn.UUID) {
                                     GData.Transaction.VehicleUUID = afd.vehicle_uuid;
-                                    GData.Transaction.UUID = afd.turn_uuid;
+                                    GData.Transaction.UUID = afd.transaction_uuid;
                                     GData.Transaction.PaymentStat = 0;
                                     GData.Transaction.Tariff = afd.tariff;
                                 } else GData.Transaction.VehicleUUID = "";
                             } else {
                                 if (afd.turn_uuid == GData.Turn.UUID) {
-                                    GData.Transaction.UUID = afd.turn_uuid;
+                                    GData.Transaction.UUID = afd.transaction_uuid;
                                     GData.Transaction.VehicleUUID = afd.vehicle_uuid;
                                     GData.Transaction.PaymentStat = 1;
                                     GData.Transaction.Tariff = afd.tariff;

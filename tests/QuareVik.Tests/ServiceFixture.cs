@@ -75,6 +75,33 @@ namespace QuareVik.Tests
             ConnectLc();
         }
 
+        static int turnIndex = 100;
+        public static int NextTurnIndex() => ++turnIndex;
+
+        public static string Report(string type, int index, int fdNumber, string sums = "")
+        {
+            return $"<Report Type=\"{type}\"><FDnumber>{fdNumber}</FDnumber><SessionNumber>99991234567890-{index}</SessionNumber><Receipt>5</Receipt>{sums}</Report>";
+        }
+
+        /// <summary>Opens a turn as the LC and the ATM do; the opening report's FDnumber is given.</summary>
+        public string OpenTurn(int fdNumber = 120)
+        {
+            string uuid = Guid.NewGuid().ToString();
+            Assert.Equal(0, Lc.Query("STARTOPENINGTURN", "turn_uuid=" + uuid).Code);
+            Atm.Expect(0x4B);
+            Atm.Answer(0x4B);
+            Atm.Send(0x5E, Report("OpenSession", NextTurnIndex(), fdNumber));
+            Lc.Signal("OpeningTurnFinished");
+            WaitState("4");
+            return uuid;
+        }
+
+        /// <summary>
+        /// The service sends a turn's signal before it stores the record and sets the state, so
+        /// the LC waits for the state before its next request.
+        /// </summary>
+        public void WaitState(string state) => Wait(() => Lc.Query("GETSTATUS")["state_code"] == state);
+
         public void ConnectLc()
         {
             Wait(Lc.Reachable);
