@@ -110,9 +110,11 @@ namespace QuareVik {
             if (t != null) {
                 // The device session type maps to the controller payment type: 2 becomes 1, 1
                 // becomes 12, and anything else becomes 0. The same mapping is repeated where
-                // payments are completed. The result is also stored in GData.Transaction.
-                pd.mop_type = GData.Transaction.MOPType = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
-                pd.tariff = GData.Transaction.Tariff = (int)t.Amount;
+                // payments are completed. The result is also stored in GData.Transaction, when
+                // there is one.
+                pd.mop_type = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
+                pd.tariff = (int)t.Amount;
+                if (GData.Transaction != null) { GData.Transaction.MOPType = pd.mop_type; GData.Transaction.Tariff = pd.tariff; }
                 if (curr_summ == -1) pd.payment = (int)t.AcceptedCash;
                 else pd.payment = curr_summ;
             } else {
@@ -120,7 +122,7 @@ namespace QuareVik {
                 pd.tariff = 0;
                 pd.payment = 0;
             }
-            pd.vehicle_uuid = GData.Transaction.VehicleUUID;
+            pd.vehicle_uuid = GData.Transaction?.VehicleUUID;
 
             if (LCL.Connected) LCL.PaymentProgress(pd);
             else
@@ -830,20 +832,20 @@ namespace QuareVik {
                         foreach (CashUnits um in dsa.MoneyByNominal) {
                             Limit l = config.GetDispenserLimit(dsa.DeviceName, um.nominal);
                             if (l != null) {
-                                // The warning test comes first. A unit at or below WarnQuantity
-                                // reports 0xFF03 even if it is also at or below ErrorQuantity. ec
-                                // keeps the code of the last matching unit, while descr collects
-                                // all of them.
-                                if (um.quantity <= l.WarnQuantity) {
-                                    ec = 0xFF03;
+                                // The error test comes first. A unit at or below ErrorQuantity
+                                // reports 0xFF04, one above it but at or below WarnQuantity
+                                // 0xFF03. ec keeps the code of the last matching unit, while
+                                // descr collects all of them.
+                                if (um.quantity <= l.ErrorQuantity) {
+                                    ec = 0xFF04;
                                     // Nominal is in minor units. Example: 10000 is shown as 100
                                     // rub.
-                                    descr += "Мало " + (um.isCoinUnit ? "монет" : "купюр") + " номинала " + (int)(um.nominal / 100) + " руб \r\n";
-                                    if (t == ErrorType.NoError) t = ErrorType.DeviceWarning;
-                                } else if (um.quantity <= l.ErrorQuantity) {
-                                    ec = 0xFF04;
                                     descr += "Критически мало " + (um.isCoinUnit ? "монет" : "купюр") + " номинала " + (int)(um.nominal / 100) + " руб \r\n";
                                     t = ErrorType.DeviceError;
+                                } else if (um.quantity <= l.WarnQuantity) {
+                                    ec = 0xFF03;
+                                    descr += "Мало " + (um.isCoinUnit ? "монет" : "купюр") + " номинала " + (int)(um.nominal / 100) + " руб \r\n";
+                                    if (t == ErrorType.NoError) t = ErrorType.DeviceWarning;
                                 } else Helper.Error1(logger, "Dispenser ok.");
                             }
                         }

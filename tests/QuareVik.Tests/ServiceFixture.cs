@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CYSAREX;
 using Xunit;
@@ -213,9 +214,14 @@ namespace QuareVik.Tests
         /// <summary>An event or report of the ATM: command and XML.</summary>
         public void Send(byte command, string xml) => Write(command, Encoding.UTF8.GetBytes(xml));
 
-        /// <summary>An answer to a command of the service: command, error code, XML.</summary>
+        /// <summary>
+        /// An answer to a command of the service: command, error code, XML. Like the device, it
+        /// takes a moment: the service marks its operation as started only after the command has
+        /// gone out.
+        /// </summary>
         public void Answer(byte command, string xml = "", byte error = 0)
         {
+            Thread.Sleep(100);
             Write(command, new[] { error }.Concat(Encoding.UTF8.GetBytes(xml)).ToArray());
         }
 
@@ -241,9 +247,11 @@ namespace QuareVik.Tests
         public bool IsResponse => Fields[0] == "RESPONSE";
         public string Name => Fields[1];
         public int Code => int.Parse(Fields[1]);
-        public string Text => Fields[2];
+        public string Text => Unescape(Fields[2]);
         public string[] All(string name) => Fields.Skip(IsResponse ? 3 : 2).Where(f => f.StartsWith(name + "="))
-            .Select(f => f.Substring(name.Length + 1)).ToArray();
+            .Select(f => Unescape(f.Substring(name.Length + 1))).ToArray();
+        static string Unescape(string value) => Regex.Replace(value, @"\\(.)",
+            e => e.Groups[1].Value == "t" ? "\t" : e.Groups[1].Value == "r" ? "\r" : e.Groups[1].Value == "n" ? "\n" : e.Groups[1].Value);
         public string this[string name] => All(name).FirstOrDefault();
         public override string ToString() => string.Join(" ", Fields);
     }
