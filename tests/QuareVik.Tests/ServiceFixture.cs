@@ -262,7 +262,6 @@ namespace QuareVik.Tests
         readonly TcpClient client = new TcpClient("127.0.0.1", ServiceFixture.LcPort);
         readonly StreamWriter writer;
         public readonly Inbox<Message> Messages = new Inbox<Message>();
-        public bool Closed;
 
         public Lc()
         {
@@ -276,7 +275,6 @@ namespace QuareVik.Tests
                     while ((line = reader.ReadLine()) != null) Messages.Add(new Message { Fields = line.Split('\t') });
                 }
                 catch (Exception) { }
-                Closed = true;
             }) { IsBackground = true }.Start();
         }
 
