@@ -348,7 +348,7 @@ namespace CYSAREX
                 return String.Empty;
             IEnumerable<XNode> tstEns = x.Nodes().Where(el => el.NodeType == System.Xml.XmlNodeType.Text);
             if (tstEns.Count() > 0)
-                return tstEns.First().ToString();
+                return ((XText)tstEns.First()).Value;
             else
                 return String.Empty;
         }

@@ -66,8 +66,8 @@ namespace CYSAREX
 
         /// <summary>
         /// Blocks the caller until the connect attempt finishes. Returns true at once if the
-        /// existing socket still passes IsConnected; otherwise a new socket replaces it without
-        /// closing the old one.
+        /// existing socket still passes IsConnected; otherwise the old one is closed and a new
+        /// socket replaces it.
         /// </summary>
         public bool Connect(String addr, int port)
         {
@@ -80,6 +80,7 @@ namespace CYSAREX
                         if (flag)
                             return true;
                     }
+                clientSock?.Close();
                 clientSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 connected.Reset();
                 IAsyncResult asyncResult = clientSock.BeginConnect(addr, port, new AsyncCallback(OnConnectCallback), clientSock);
@@ -110,8 +111,8 @@ namespace CYSAREX
         }
 
         /// <summary>
-        /// Shuts down both directions but does not close the socket, so clientSock stays non-null
-        /// afterwards.
+        /// Shuts down both directions of a connected socket, then closes the socket; clientSock is
+        /// null afterwards, so a later Connect makes a new one.
         /// </summary>
         public void Close()
         {
@@ -124,6 +125,11 @@ namespace CYSAREX
                 clientSock.Shutdown(SocketShutdown.Both);
             }
             catch (SocketException) { }
+            finally
+            {
+                clientSock?.Close();
+                clientSock = null;
+            }
         }
 
         /// <summary>

@@ -68,9 +68,8 @@ namespace CYSAREX
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.NewLineOnAttributes = true;
-                XmlWriter writer = XmlWriter.Create(Path.Combine(strExeFilePath, type.Name + ".xml"), settings);
-                serializer.Serialize(writer, o);
-                writer.Close();
+                using (XmlWriter writer = XmlWriter.Create(Path.Combine(strExeFilePath, type.Name + ".xml"), settings))
+                    serializer.Serialize(writer, o);
             }
             catch (System.Exception e)
             {
@@ -174,7 +173,7 @@ namespace CYSAREX
             arr = Append(arr, " ");
             // The checksum fills the trailing placeholder byte and covers bytes from index 8 up
             // to, but not including, that last byte.
-            arr[arr.Length - 1] = CRC8(arr, (byte)(arr.Length - 1));
+            arr[arr.Length - 1] = CRC8(arr, arr.Length - 1);
             return arr;
         }
 
@@ -198,7 +197,7 @@ namespace CYSAREX
             a = Append(a, command);
             a = Append(a, arr);
             a = Append(a, " ");
-            a[a.Length - 1] = CRC8(a, (byte)(a.Length - 1));
+            a[a.Length - 1] = CRC8(a, a.Length - 1);
             return a;
         }
 

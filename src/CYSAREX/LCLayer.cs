@@ -537,8 +537,7 @@ err_no_response_connection_error=4,
                     IntPtr ptr = las_msgin_get_param_utf8_string(name, ref utf8_size, ref getParamErrCode);
                     string val = string.Empty;
                     bool res = true;
-                    // The returned pointer is read as an ANSI string.
-                    val = Marshal.PtrToStringAnsi(ptr);
+                    val = PtrToStringUtf8(ptr);
                     fi[i].SetValue(o, val);
                 }
                 else
@@ -546,6 +545,18 @@ err_no_response_connection_error=4,
                     logger.Warn("GetParams. Unsupported type: " + t_field.ToString());
                 }
             }
+        }
+        /// <summary>
+        /// Reads a NUL-terminated UTF-8 string returned by the library; IntPtr.Zero gives null.
+        /// </summary>
+        private static string PtrToStringUtf8(IntPtr ptr)
+        {
+            if (ptr == IntPtr.Zero) return null;
+            int len = 0;
+            while (Marshal.ReadByte(ptr, len) != 0) len++;
+            byte[] bytes = new byte[len];
+            Marshal.Copy(ptr, bytes, 0, len);
+            return Encoding.UTF8.GetString(bytes);
         }
         /// <summary>
         /// частный метод для построения ответа на сообщения
@@ -775,27 +786,32 @@ err_no_response_connection_error=4,
         }
 
         /// <summary>
-        /// Answers the query currently held by the library. It does not take Locker, so it can run
-        /// inside a tick that already holds it. It clears the incoming message and re-arms the poll
-        /// timer, so every query should get exactly one call to this method.
+        /// Answers the query currently held by the library. It builds and sends the response under
+        /// Locker, like the signals, so that a signal from another thread cannot interleave with it;
+        /// inside a tick, which already holds Locker, the re-entrant lock lets it run. It clears the
+        /// incoming message and re-arms the poll timer, so every query should get exactly one call
+        /// to this method.
         /// </summary>
         public bool SendResponse(AtmAdapterError ErrorCode, String ErrorDesc, Dictionary<String, Object> Params = null)
         {
             int res = 0;
 
-            int cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
-            Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
-            // If creating the response returns -1, it is retried once after 100 ms. The second
-            // result is only logged, and the parameters and send go ahead either way.
-            if (cresp == -1)
+            lock (Locker)
             {
-                System.Threading.Thread.Sleep(100);
-                cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
+                int cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
                 Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
+                // If creating the response returns -1, it is retried once after 100 ms. The second
+                // result is only logged, and the parameters and send go ahead either way.
+                if (cresp == -1)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    cresp = las_msgout_create_new_response(ErrorCode, Encoding.UTF8.GetBytes(ErrorDesc + "\0"));
+                    Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
+                }
+                SetParams(Params);
+                int ttt = 0;
+                res = las_msgout_send(ref ttt);
             }
-            SetParams(Params);
-            int ttt = 0;
-            res = las_msgout_send(ref ttt);
             Helper.TraceDic(Params, logger);
             Helper.Trace1(logger, "LCLayer Send response " + ErrorCode + ". Result =  " + res);
             // The incoming message is cleared only after the response has been sent. Restarting
@@ -934,7 +950,7 @@ err_no_response_connection_error=4,
         /// <summary>
         /// Handles one incoming message per tick under Locker. The Locker monitor is re-entrant, so
         /// event handlers raised here can send signals on this same thread. A handler running on
-        /// another thread that sends a signal will wait until this tick returns.
+        /// another thread that sends a signal or a response will wait until this tick returns.
         /// </summary>
         private void PollTimer_Tick(object sender, EventArgs e)
         {
@@ -973,7 +989,7 @@ err_no_response_connection_error=4,
                                         IntPtr ptr2 = las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode);
                                         DateTime res2;
                                         bool false2 = true;
-                                        tmp2 = Marshal.PtrToStringAnsi(ptr2);
+                                        tmp2 = PtrToStringUtf8(ptr2);
                                         // The timestamp is parsed with invariant culture and
                                         // converted to UTC. An unparsable value is reported as
                                         // err_unknown, and the reinitialization event is not
@@ -991,20 +1007,27 @@ err_no_response_connection_error=4,
                                     case "GETLASTOPENINGTURNREPORT":
                                        // The subscriber must answer with
                                        // SendLastOpeningTurnReport. Until it does, polling does
-                                       // not resume.
-                                       OnGetLastOpeningTurnReport?.Invoke(this, null);                                        
+                                       // not resume, so with no subscriber Err is sent here.
+                                       if (OnGetLastOpeningTurnReport == null)
+                                           SendResponse(AtmAdapterError.err_unknown, "Err", null);
+                                       else
+                                           OnGetLastOpeningTurnReport.Invoke(this, null);
                                        break;
                                     case "GETLASTCLOSINGTURNREPORT":
                                         // The subscriber must answer with
-                                        // SendLastClosingTurnReport, which restarts polling.
-                                        OnGetLastClosingTurnReport.Invoke(this, null);                                        
+                                        // SendLastClosingTurnReport, which restarts polling; with
+                                        // no subscriber Err is sent here.
+                                        if (OnGetLastClosingTurnReport == null)
+                                            SendResponse(AtmAdapterError.err_unknown, "Err", null);
+                                        else
+                                            OnGetLastClosingTurnReport.Invoke(this, null);
                                         break;
                                     case "STARTOPENINGTURN":
                                     case "STARTCLOSINGTURN":
                                         string tmp8 = string.Empty;
                                         IntPtr ptr8 = las_msgin_get_param_utf8_string("turn_uuid", ref utf8_size, ref getParamErrCode);
                                         bool false8 = true;
-                                        tmp8 = Marshal.PtrToStringAnsi(ptr8);
+                                        tmp8 = PtrToStringUtf8(ptr8);
                                         if (cmd.ToUpper() == "STARTOPENINGTURN")
                                         {
                                             // The turn events carry the raw turn_uuid string and
@@ -1029,7 +1052,7 @@ err_no_response_connection_error=4,
                                         string tmp16 = string.Empty;
                                         IntPtr ptr16 = las_msgin_get_param_utf8_string("reason", ref utf8_size, ref getParamErrCode);
                                         bool false16 = true;
-                                        tmp16 = Marshal.PtrToStringAnsi(ptr16);
+                                        tmp16 = PtrToStringUtf8(ptr16);
                                         Helper.Trace1(logger, "LCLayer STOPWORK. Reason: " + tmp16);
                                         SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         break;
@@ -1038,7 +1061,7 @@ err_no_response_connection_error=4,
                                         IntPtr ptr3 = las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode);
                                         DateTime res3;
                                         bool false3 = true;
-                                        tmp3 = Marshal.PtrToStringAnsi(ptr3);
+                                        tmp3 = PtrToStringUtf8(ptr3);
                                         // The parsed time is not applied, and Ok is returned
                                         // whatever the parse result.
                                         bool r3 = DateTime.TryParse(tmp3, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out res3);
@@ -1065,7 +1088,7 @@ err_no_response_connection_error=4,
                                         string tmp10 = string.Empty;
                                         IntPtr ptr10 = las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode);
                                         bool false10 = true;
-                                        tmp10 = Marshal.PtrToStringAnsi(ptr10);
+                                        tmp10 = PtrToStringUtf8(ptr10);
 
                                         bool deelActivationTaxiMode = false;
                                         // An empty vehicle_uuid is answered here, and the method
@@ -1102,7 +1125,7 @@ err_no_response_connection_error=4,
                                         string tmp11 = string.Empty;
                                         IntPtr ptr11 = las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode);
                                         bool false11 = true;
-                                        tmp11 = Marshal.PtrToStringAnsi(ptr11);
+                                        tmp11 = PtrToStringUtf8(ptr11);
 
                                         // The handler runs before Ok is sent, so any signal it
                                         // sends goes out ahead of the response.
