@@ -1072,6 +1072,8 @@ namespace QuareVik {
                 GData.Transaction.TariffModTableVersion = sard.tariff_mod_table_version;
                 GData.Transaction.Class = sard.vehicle_class;
                 GData.Transaction.VehicleUUID = sard.vehicle_uuid;
+                // The device transaction of an earlier vehicle must not fill in this one's cancel.
+                CurrentTransaction = null;
 
                 // The previous payment record is removed so that restart recovery and deactivation
                 // cannot pick up an older vehicle's payment.
@@ -1141,10 +1143,11 @@ namespace QuareVik {
                             // The interval is in milliseconds, so 0.5 fires about every half
                             // millisecond. AutoReset is on by default, so the timer keeps firing
                             // until LCL is connected, then stops itself and sends
-                            // DeactivationFinished(0, 3) once. This lets the reply go out after
-                            // the response even while the link is down.
+                            // DeactivationFinished(0, 3) once; a callback already queued finds it
+                            // stopped. This lets the reply go out after the response even while
+                            // the link is down.
                             System.Timers.Timer t = new System.Timers.Timer(0.5);
-                            t.Elapsed += (s, ea) => { if (LCL.Connected) { t.Stop(); LCL.DeactivationFinished(0, 3); } };
+                            t.Elapsed += (s, ea) => { lock (t) if (t.Enabled && LCL.Connected) { t.Stop(); LCL.DeactivationFinished(0, 3); } };
                             t.Start();
                             return;
                         } else {
@@ -1183,7 +1186,7 @@ namespace QuareVik {
                 // only once LCL is connected, using the record captured now.
                 System.Timers.Timer t = new System.Timers.Timer(0.5);
                 t.Elapsed += (s, ea) => {
-                    if (LCL.Connected) {
+                    lock (t) if (t.Enabled && LCL.Connected) {
                         t.Stop();
                         // A stored record with observe code 105 and zero cash tendered reports
                         // result 0. Any other record, or no record at all, reports result 3.
@@ -1204,7 +1207,7 @@ namespace QuareVik {
             // The post-deactivation finish is polled the same way: sent once, only after LCL
             // reports a connection.
             System.Timers.Timer t = new System.Timers.Timer(0.5);
-            t.Elapsed += (s, ea) => { if (LCL.Connected) { t.Stop(); LCL.PostDeactivationFinished(0); } };
+            t.Elapsed += (s, ea) => { lock (t) if (t.Enabled && LCL.Connected) { t.Stop(); LCL.PostDeactivationFinished(0); } };
             t.Start();
         }
 

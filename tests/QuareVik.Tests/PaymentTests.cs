@@ -155,12 +155,17 @@ namespace QuareVik.Tests
         public void AtmCancelCompletesTheCurrentPaymentOnly()
         {
             StartWithOpenTurn();
+            // The cash payment of an earlier vehicle does not fill in the cancel of the next one.
+            Activate();
+            f.Atm.Send(0x5A, Event(Guid.NewGuid().ToString(), 2, 3, 350));
+            f.Lc.Signal("PaymentCompleted");
             string transaction = Activate();
             f.Atm.Send(0x6C, "");
             f.Atm.Expect(0x6C);
             Message m = f.Lc.Signal("PaymentCompleted");
             Assert.Equal("1", m["status"]);
             Assert.Equal(transaction, m["transaction_uuid"]);
+            Assert.Equal("4", m["mop_observe_code"]);
 
             f.Atm.Send(0x6C, "");
             f.Atm.Expect(0x6C);
