@@ -3,6 +3,7 @@ using CYSAREX;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
@@ -308,8 +309,9 @@ namespace T_S
                         OnCommandComplete(this, new Tuple<int, int, int>((int)event_arg.atm_pack.command, (int)event_arg.atm_pack.PackNum, (int)err));
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                logger.Error(exc, "Packet processing error.");
             }
         }
 
@@ -384,7 +386,7 @@ namespace T_S
         {
             string guid = t == null ? "" : t.GUID.ToString();
             int zone = t == null ? 0 : t.ZoneId;
-            string str = String.Format("<?xml version=\"1.0\"?><Transaction Guid=\"{0}\"><TransportClass>{1}</TransportClass>"
+            string str = String.Format(CultureInfo.InvariantCulture, "<?xml version=\"1.0\"?><Transaction Guid=\"{0}\"><TransportClass>{1}</TransportClass>"
                + "<Amount>{2}</Amount><ZoneId>{3}</ZoneId></Transaction>", guid, Class, Amount, zone);
             return SendCommand(0x50, str);
         }

@@ -113,7 +113,7 @@ namespace T_S
         private void Disconnect()
         {
             logger.Debug("Disconnect");
-            _receiveSocket.Disconnect(true);
+            _receiveSocket.Close();
             ClientController.RemoveClient(_id);
 
             if (OnATMDisconnected != null)
@@ -143,12 +143,13 @@ namespace T_S
         public static List<Client> Clients = new List<Client>();
         public static void AddClient(Socket socket)
         {
-            Clients.Add(new Client(socket, Counter++));
+            Client client = new Client(socket, Counter++);
+            lock (Clients) Clients.Add(client);
         }
 
         public static void RemoveClient(int id)
         {
-            Clients.RemoveAt(Clients.FindIndex(x => x.Id == id)); 
+            lock (Clients) Clients.RemoveAll(x => x.Id == id);
         }
     }
 
@@ -190,7 +191,6 @@ namespace T_S
             try {
                 Socket receiveSocket = listener.EndAccept(ar);
                 ClientController.AddClient(receiveSocket);
-                listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
                 logger.Debug("Connection from endpoint: " + receiveSocket.RemoteEndPoint.ToString());
                 if (OnATMConnected != null)
                     OnATMConnected(this, null);
@@ -198,7 +198,10 @@ namespace T_S
             catch (Exception e)
             {
                 logger.Error(e, "Connection error.");
-                throw new Exception("Base Accept error" + e);
+            }
+            finally
+            {
+                listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
             }
         }
       
@@ -229,7 +232,7 @@ namespace T_S
             int len = (int)xml.Length + 1;
             byteData[6] = (byte)(len & 0xFF);
             byteData[7] = (byte)((len >> 8) & 0xFF);
-            byteData[byteData.Length - 1] = Helper.CRC8(byteData, (byte)(byteData.Length - 1));
+            byteData[byteData.Length - 1] = Helper.CRC8(byteData, byteData.Length - 1);
             string str_byteData = System.Text.Encoding.UTF8.GetString(byteData, 0, byteData.Length);
 
             logger.Debug("Send packet: " + Helper.GetHex(byteData, byteData.Length));
@@ -252,26 +255,28 @@ namespace T_S
 
         private void Send(int id, byte[] byteData)
         {
-            foreach (Client c in ClientController.Clients)
-            {
-                if(c.Id == id && c._socket.Connected)
-                    c._socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), c._socket);                            
-            }
+            lock (ClientController.Clients)
+                foreach (Client c in ClientController.Clients)
+                {
+                    if(c.Id == id && c._socket.Connected)
+                        c._socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), c._socket);                            
+                }
         }
 
         private bool IsConnected()
         {
-            return ClientController.Clients.Any(c => c._socket.Connected);
+            lock (ClientController.Clients) return ClientController.Clients.Any(c => c._socket.Connected);
         }
 
         private void SendToAll(byte[] byteData)
         {
-            foreach (Client c in ClientController.Clients)
-            {
+            lock (ClientController.Clients)
+                foreach (Client c in ClientController.Clients)
+                {
 
-                if (c._socket.Connected)
-                    c._socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), c._socket);
-            }
+                    if (c._socket.Connected)
+                        c._socket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), c._socket);
+                }
         }
 
 
@@ -344,15 +349,15 @@ namespace T_S
         }
         public Boolean Send(byte pack_num, byte command, string xml)
         {
-            byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0xFF, 0x00, 0x00, 0x5B };
+            byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0xFF, 0x00, 0x5B };
             byteData[3] = pack_num;
-            byteData[9] = command;
+            byteData[8] = command;
             byteData = Helper.Append(byteData, xml);
             byteData = Helper.Append(byteData, " ");
             int len = (int)xml.Length + 1;
-            byteData[7] = (byte)(len & 0xFF);
-            byteData[8] = (byte)((len >> 8) & 0xFF);
-            byteData[byteData.Length - 1] = Helper.CRC8(byteData, (byte)(byteData.Length - 1));
+            byteData[6] = (byte)(len & 0xFF);
+            byteData[7] = (byte)((len >> 8) & 0xFF);
+            byteData[byteData.Length - 1] = Helper.CRC8(byteData, byteData.Length - 1);
 
             return Send(byteData, byteData.Length);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using CYSAREX;
 using Xunit;
@@ -262,6 +263,18 @@ namespace QuareVik.Tests
         public void CashCountsAgainstTheConfiguredLimitsGiveLevelErrors()
         {
             f.Start();
+            // A device state that does not parse is acknowledged, and the error is logged.
+            string log = Path.Combine(ServiceFixture.Dir, "logs", "QuareVik.log");
+            int Logged()
+            {
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd().Split(new[] { "Packet processing error." }, StringSplitOptions.None).Length;
+            }
+            int before = Logged();
+            f.Atm.Send(0x5B, "<DeviceState>");
+            f.Atm.Expect(0x5B);
+            ServiceFixture.Wait(() => Logged() > before);
+
             string Units(string device, string units) =>
                 $"<DeviceState><DeviceName>{device}</DeviceName><MoneyByNominal>{units}</MoneyByNominal><ErrorCode>0</ErrorCode><ErrorType>0</ErrorType></DeviceState>";
             Message Level(string device, string units)
