@@ -455,7 +455,7 @@ err_no_response_connection_error=4,
             //object Locker
             Locker = new object();
             //load *.dll
-            int lr = las_init(CfgFile, "password - not - required");
+            las_init(CfgFile, "password - not - required");
         }
         #endregion
 
@@ -535,9 +535,7 @@ err_no_response_connection_error=4,
                 else if (t_field == typeof(String))
                 {
                     IntPtr ptr = las_msgin_get_param_utf8_string(name, ref utf8_size, ref getParamErrCode);
-                    string val = string.Empty;
-                    bool res = true;
-                    val = PtrToStringUtf8(ptr);
+                    string val = PtrToStringUtf8(ptr);
                     fi[i].SetValue(o, val);
                 }
                 else
@@ -610,7 +608,7 @@ err_no_response_connection_error=4,
                     else if (t == typeof(Int64))
                     {
                         Int64 field_value = (Int64)pair.Value;
-                        int res = las_msgout_set_param_i64(pair.Key, field_value);
+                        las_msgout_set_param_i64(pair.Key, field_value);
                     }
                     else
                     {
@@ -809,8 +807,8 @@ err_no_response_connection_error=4,
                     Helper.Trace1(logger, "LCLayer las_msgout_create_new_response. Result =  " + cresp);
                 }
                 SetParams(Params);
-                int ttt = 0;
-                res = las_msgout_send(ref ttt);
+                int pid = 0;
+                res = las_msgout_send(ref pid);
             }
             Helper.TraceDic(Params, logger);
             Helper.Trace1(logger, "LCLayer Send response " + ErrorCode + ". Result =  " + res);
@@ -844,24 +842,17 @@ err_no_response_connection_error=4,
         private void SendStartActivationAnswer(StartActivationRequestData sareqstd)
         {
             StartActivationResponseData sarespd = new StartActivationResponseData();
-            String tmp;
             GData.Transaction = new GTransaction();
-            GData.Transaction.dt = tmp = Helper.GetISOTime(DateTime.Now);
-            sarespd.dt = tmp;
-            int ttt;
-            GData.Transaction.Tariff = ttt = sareqstd.tariff;
-            sarespd.tariff = ttt;
+            sarespd.dt = GData.Transaction.dt = Helper.GetISOTime(DateTime.Now);
+            sarespd.tariff = GData.Transaction.Tariff = sareqstd.tariff;
             GData.Transaction.TariffDescription = sareqstd.tariff_description;
             GData.Transaction.TariffModDescription = sareqstd.tariff_mod_description;
             GData.Transaction.TariffTableVersion = sareqstd.tariff_table_version;
             GData.Transaction.TariffModTableVersion = sareqstd.tariff_mod_table_version;
             GData.Transaction.PaymentStat = -2;
-            GData.Transaction.UUID = tmp = Guid.NewGuid().ToString();
-            sarespd.transaction_uuid = tmp;
-            GData.Transaction.Class = ttt = sareqstd.vehicle_class;
-            sarespd.vehicle_class = ttt;
-            GData.Transaction.VehicleUUID = tmp = sareqstd.vehicle_uuid;
-            sarespd.vehicle_uuid = tmp;
+            sarespd.transaction_uuid = GData.Transaction.UUID = Guid.NewGuid().ToString();
+            sarespd.vehicle_class = GData.Transaction.Class = sareqstd.vehicle_class;
+            sarespd.vehicle_uuid = GData.Transaction.VehicleUUID = sareqstd.vehicle_uuid;
 
             Dictionary<String, Object> Params = Helper.GetDic(sarespd);
             SendResponse(AtmAdapterError.err_no_error, "Ok", Params);
@@ -959,7 +950,7 @@ err_no_response_connection_error=4,
                     LasErrorCode err_code = las_msgin_get_next();
                     // las_msgin_get_next returning 0 (las_no_error) means a message is waiting;
                     // any other result only re-arms the timer for the next poll.
-                    if (err_code == 0)
+                    if (err_code == LasErrorCode.las_no_error)
                     {
                         LaMsgType mt = las_msgin_type();
                         Helper.Trace1(logger, "LCLayer Receive message: " + mt.ToString());
@@ -985,19 +976,15 @@ err_no_response_connection_error=4,
                                         SendGetStatusAnswer();                                        
                                         break;
                                     case "STARTREINITIALIZATION":
-                                        string tmp2 = string.Empty;
-                                        IntPtr ptr2 = las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode);
-                                        DateTime res2;
-                                        bool false2 = true;
-                                        tmp2 = PtrToStringUtf8(ptr2);
+                                        string reinitTimestamp = PtrToStringUtf8(las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode));
+                                        DateTime reinitTime;
                                         // The timestamp is parsed with invariant culture and
                                         // converted to UTC. An unparsable value is reported as
                                         // err_unknown, and the reinitialization event is not
                                         // raised.
-                                        bool rp2 = DateTime.TryParse(tmp2, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out res2);
-                                        if (rp2)
+                                        if (DateTime.TryParse(reinitTimestamp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out reinitTime))
                                         {
-                                            OnStartReinitialization?.Invoke(this, res2);
+                                            OnStartReinitialization?.Invoke(this, reinitTime);
                                             SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         }
                                         else
@@ -1024,20 +1011,17 @@ err_no_response_connection_error=4,
                                         break;
                                     case "STARTOPENINGTURN":
                                     case "STARTCLOSINGTURN":
-                                        string tmp8 = string.Empty;
-                                        IntPtr ptr8 = las_msgin_get_param_utf8_string("turn_uuid", ref utf8_size, ref getParamErrCode);
-                                        bool false8 = true;
-                                        tmp8 = PtrToStringUtf8(ptr8);
+                                        string turnUuid = PtrToStringUtf8(las_msgin_get_param_utf8_string("turn_uuid", ref utf8_size, ref getParamErrCode));
                                         if (cmd.ToUpper() == "STARTOPENINGTURN")
                                         {
                                             // The turn events carry the raw turn_uuid string and
                                             // send no response here, so the subscriber owns the
                                             // answer.
-                                            OnStartOpeningTurn?.Invoke(this, tmp8);
+                                            OnStartOpeningTurn?.Invoke(this, turnUuid);
                                         }
                                         else
                                         {
-                                            OnStartClosingTurn?.Invoke(this, tmp8);
+                                            OnStartClosingTurn?.Invoke(this, turnUuid);
                                         }
                                         break;
                                     case "STARTWORK":
@@ -1049,22 +1033,16 @@ err_no_response_connection_error=4,
                                         SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         break;
                                     case "STOPWORK":
-                                        string tmp16 = string.Empty;
-                                        IntPtr ptr16 = las_msgin_get_param_utf8_string("reason", ref utf8_size, ref getParamErrCode);
-                                        bool false16 = true;
-                                        tmp16 = PtrToStringUtf8(ptr16);
-                                        Helper.Trace1(logger, "LCLayer STOPWORK. Reason: " + tmp16);
+                                        string reason = PtrToStringUtf8(las_msgin_get_param_utf8_string("reason", ref utf8_size, ref getParamErrCode));
+                                        Helper.Trace1(logger, "LCLayer STOPWORK. Reason: " + reason);
                                         SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         break;
                                     case "SETDATETIME":
-                                        string tmp3 = string.Empty;
-                                        IntPtr ptr3 = las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode);
-                                        DateTime res3;
-                                        bool false3 = true;
-                                        tmp3 = PtrToStringUtf8(ptr3);
+                                        string newTimestamp = PtrToStringUtf8(las_msgin_get_param_utf8_string("current_timestamp", ref utf8_size, ref getParamErrCode));
+                                        DateTime newTime;
                                         // The parsed time is not applied, and Ok is returned
                                         // whatever the parse result.
-                                        bool r3 = DateTime.TryParse(tmp3, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out res3);
+                                        DateTime.TryParse(newTimestamp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out newTime);
                                         SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         break;
                                     case "GETLASTTRANSACTION":
@@ -1085,16 +1063,13 @@ err_no_response_connection_error=4,
                                         OnStartActivation?.Invoke(this, sard);
                                         break;
                                     case "STARTDEACTIVATION":
-                                        string tmp10 = string.Empty;
-                                        IntPtr ptr10 = las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode);
-                                        bool false10 = true;
-                                        tmp10 = PtrToStringUtf8(ptr10);
+                                        string vehicleUuid = PtrToStringUtf8(las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode));
 
-                                        bool deelActivationTaxiMode = false;
+                                        bool deactivationTaxiMode = false;
                                         // An empty vehicle_uuid is answered here, and the method
                                         // breaks out before indexing its last character, which
                                         // would throw on an empty string.
-                                        if(tmp10.Length == 0)
+                                        if(vehicleUuid.Length == 0)
                                         {
                                             SendResponse(AtmAdapterError.err_oper_not_supp, "пустой vehicle_uuid", null);
                                             break;
@@ -1102,34 +1077,31 @@ err_no_response_connection_error=4,
                                         // A trailing '+' is removed before the UUID is checked.
                                         // For example, "…-0000+" is validated and passed on as
                                         // "…-0000".
-                                        if(tmp10[tmp10.Length-1] == '+')
+                                        if(vehicleUuid[vehicleUuid.Length-1] == '+')
                                         {
-                                            deelActivationTaxiMode = true;
-                                            tmp10 = tmp10.Substring(0, tmp10.Length - 1);
+                                            deactivationTaxiMode = true;
+                                            vehicleUuid = vehicleUuid.Substring(0, vehicleUuid.Length - 1);
 
                                         }
                                         Guid vehUUID;
                                         // A malformed UUID is refused with a response. Only a
                                         // well-formed UUID reaches OnStartDeactivation, which must
                                         // then send the answer itself.
-                                        if(!Guid.TryParse(tmp10, out vehUUID))
+                                        if(!Guid.TryParse(vehicleUuid, out vehUUID))
                                         {
                                             SendResponse(AtmAdapterError.err_oper_not_supp, "неправильный vehicle_uuid", null);
                                             break;
                                         }
                                         // No response is sent here, so polling stays stopped until
                                         // the deactivation handler answers.
-                                        OnStartDeactivation?.Invoke(this, tmp10);
+                                        OnStartDeactivation?.Invoke(this, vehicleUuid);
                                         break;
                                     case "STARTPOSTDEACTIVATION":
-                                        string tmp11 = string.Empty;
-                                        IntPtr ptr11 = las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode);
-                                        bool false11 = true;
-                                        tmp11 = PtrToStringUtf8(ptr11);
+                                        string postDeactivationVehicleUuid = PtrToStringUtf8(las_msgin_get_param_utf8_string("vehicle_uuid", ref utf8_size, ref getParamErrCode));
 
                                         // The handler runs before Ok is sent, so any signal it
                                         // sends goes out ahead of the response.
-                                        OnStartPostDeactivation?.Invoke(this, tmp11);
+                                        OnStartPostDeactivation?.Invoke(this, postDeactivationVehicleUuid);
                                         SendResponse(AtmAdapterError.err_no_error, "Ok", null);
                                         break;
                                     case "STARTPRINTINGXREPORT":
@@ -1150,7 +1122,7 @@ err_no_response_connection_error=4,
                             // Connection status messages are not queries. They get no response, so
                             // the message is cleared and the timer re-armed here.
                             case LaMsgType.la_msg_type_status_connected:
-                                int ver = las_msgin_version();
+                                las_msgin_version();
                                 _Connected = true;
                                 OnConnect?.Invoke(this, null);
                                 las_msgin_clear();
