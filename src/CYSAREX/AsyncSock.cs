@@ -76,14 +76,13 @@ namespace CYSAREX
                 if (clientSock != null)
                     if (clientSock.Poll(1000, SelectMode.SelectWrite))
                     {
-                        bool flag = IsConnected();
-                        if (flag)
+                        if (IsConnected())
                             return true;
                     }
                 clientSock?.Close();
                 clientSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 connected.Reset();
-                IAsyncResult asyncResult = clientSock.BeginConnect(addr, port, new AsyncCallback(OnConnectCallback), clientSock);
+                clientSock.BeginConnect(addr, port, new AsyncCallback(OnConnectCallback), clientSock);
                 // No timeout: the wait lasts as long as the OS connect attempt does.
                 connected.WaitOne();
 
@@ -172,7 +171,7 @@ namespace CYSAREX
             AsyncSock clientsock = (AsyncSock)ar.AsyncState;
             try
             {
-                int num = clientsock.clientSock.EndSend(ar);
+                clientsock.clientSock.EndSend(ar);
             }
             catch (Exception ex)
             {
@@ -249,7 +248,7 @@ namespace CYSAREX
         /// </summary>
         public void Run()
         {
-            IAsyncResult result = clientSock.BeginReceive(receive_buf, 0, len_receive_buf, 0, new AsyncCallback(CallReceive), this);
+            clientSock.BeginReceive(receive_buf, 0, len_receive_buf, 0, new AsyncCallback(CallReceive), this);
         }
 
     }

@@ -43,7 +43,6 @@ namespace CYSAREX
                 var strExeFilePath = System.AppDomain.CurrentDomain.BaseDirectory;
                 var doc = new XmlDocument();
                 doc.Load(Path.Combine(strExeFilePath, type.Name + ".xml"));
-                XElement rootElement = XElement.Load(new XmlNodeReader(doc));
                 var serializer = new XmlSerializer(type);
                 o = serializer.Deserialize(new XmlNodeReader(doc));
             }
@@ -138,9 +137,7 @@ namespace CYSAREX
         /// </summary>
         public static DateTime GetDateTime(this double s)
         {
-            var dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            dtDateTime = dtDateTime.AddSeconds(s);
-            return dtDateTime;
+            return new DateTime(1970, 1, 1, 0, 0, 0, 0).AddSeconds(s);
         }
 
         /// <summary>
@@ -161,7 +158,7 @@ namespace CYSAREX
                 arr[6] = (byte)xmllen;
             else
             {
-                // Two ASCII spaces reserve room for the 16-bit length, and lines 146 and 147 then
+                // Two ASCII spaces reserve room for the 16-bit length, and the next two lines then
                 // overwrite them.
                 arr = Append(arr, "  ");
                 arr[7] = (byte)(xmllen & 0xFF);
@@ -225,8 +222,7 @@ namespace CYSAREX
 
         public static string BAToStr(this byte[] ba, int size)
         {
-            var s = Encoding.UTF8.GetString(ba, 0, size);
-            return s;
+            return Encoding.UTF8.GetString(ba, 0, size);
         }
 
         public static string ToString1(this decimal d)
@@ -265,8 +261,7 @@ namespace CYSAREX
         public static string Hex<T>(this T v)
         {
             // Convert.ToByte throws for values outside 0 to 255 and for types it cannot convert.
-            string s = Convert.ToByte(v).ToString("X2");
-            return s;
+            return Convert.ToByte(v).ToString("X2");
         }
 
         public static string GetHex(this byte[] Buffer, int size)
