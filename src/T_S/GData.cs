@@ -71,11 +71,11 @@ namespace T_S
         public static string ErrorDescription = "";
         public static ErrorType ErrorType = ErrorType.NoError;
         public static int ErrorCode = 0;
-        private static OPERATION _CurrentOpearion = OPERATION.NONE;
+        private static OPERATION _CurrentOperation = OPERATION.NONE;
         public static OPERATION CurrentOperation
         {
-          get { return _CurrentOpearion; }
-          set { _CurrentOpearion = value;
+          get { return _CurrentOperation; }
+          set { _CurrentOperation = value;
                 Helper.Trace1(logger, "CurrentOperation = " + value.ToString()); }
         }
 
