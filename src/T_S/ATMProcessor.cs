@@ -130,8 +130,6 @@ namespace T_S
                         {
                             doc.LoadXml(event_arg.atm_pack.data);
 
-                            XElement xml = XElement.Load(new XmlNodeReader(doc));
-
                             XmlSerializer ser = new XmlSerializer(typeof(Transaction));
                             Transaction transaction = ser.Deserialize(new XmlNodeReader(doc)) as Transaction;      
                             TRANSACTIONINFO TI = new TRANSACTIONINFO() {senderid = ((ReceivePacket)sender).id, packnum = event_arg.atm_pack.PackNum,  command = event_arg.atm_pack.command, transaction = transaction };
@@ -157,8 +155,6 @@ namespace T_S
                         case 0x5B: //запрос состояния устройства
                             doc.LoadXml(event_arg.atm_pack.data);
 
-                            XElement xml = XElement.Load(new XmlNodeReader(doc));
-
                             XmlSerializer ser = new XmlSerializer(typeof(DeviceState));
                             DeviceState device_state = ser.Deserialize(new XmlNodeReader(doc)) as DeviceState;
                             if (device_state != null)
@@ -171,8 +167,6 @@ namespace T_S
                         case 0x5E:
                             Helper.Trace1(logger, "Data = " + event_arg.atm_pack.data);
                             doc.LoadXml(event_arg.atm_pack.data);
-
-                            XElement xml1 = XElement.Load(new XmlNodeReader(doc));
 
                             XmlSerializer ser1 = new XmlSerializer(typeof(Report));
                             Report Report = ser1.Deserialize(new XmlNodeReader(doc)) as Report;                            
@@ -220,13 +214,9 @@ namespace T_S
                     logger.Trace("Error code = " + err);
                     Trace.WriteLine("Error code = " + err);
 
-                    XElement xml2 = null;
-                   
                     if (event_arg.atm_pack.command == 0x01 || event_arg.atm_pack.command == 0x46)
                     {
                         doc.LoadXml(event_arg.atm_pack.data.Substring(1));//удаляю 1 байт
-                        xml2 = XElement.Load(new XmlNodeReader(doc));
-
                     }
 
 
@@ -306,7 +296,7 @@ namespace T_S
                             break;
                     }
                     if (OnCommandComplete != null)
-                        OnCommandComplete(this, new Tuple<int, int, int>((int)event_arg.atm_pack.command, (int)event_arg.atm_pack.PackNum, (int)err));
+                        OnCommandComplete(this, new Tuple<int, int, int>(event_arg.atm_pack.command, event_arg.atm_pack.PackNum, err));
                 }
             }
             catch (Exception exc)
@@ -370,7 +360,7 @@ namespace T_S
         public bool Payment(int Class, decimal Summ)
         {
             string str = String.Format("<?xml version=\"1.0\"?><Transaction><TransportClass>{0}</TransportClass>"
-                + "<Amount>{1:0.}</Amount></Transaction>", (int)Class, (decimal)Summ);
+                + "<Amount>{1:0.}</Amount></Transaction>", Class, Summ);
             return SendCommand(0x5C, str);
         }
 

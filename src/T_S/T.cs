@@ -209,7 +209,7 @@ namespace T_S
         {
             byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0x02, 0x00, command, err };           
             byteData = Helper.Append(byteData, " ");           
-            byteData[byteData.Length - 1] = Helper.CRC8(byteData, (byte)(byteData.Length - 1));
+            byteData[byteData.Length - 1] = Helper.CRC8(byteData, byteData.Length - 1);
             logger.Trace("Send answer to command: " + Helper.Hex(command) + " packet number: " + pack_num);
             Trace.WriteLine("Send answer to command: " + Helper.Hex(command) + " packet number: " + pack_num);
 
@@ -229,7 +229,7 @@ namespace T_S
             byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0xFF, 0x00, command };
             byteData = Helper.Append(byteData, xml);
             byteData = Helper.Append(byteData, " ");
-            int len = (int)xml.Length + 1;
+            int len = xml.Length + 1;
             byteData[6] = (byte)(len & 0xFF);
             byteData[7] = (byte)((len >> 8) & 0xFF);
             byteData[byteData.Length - 1] = Helper.CRC8(byteData, byteData.Length - 1);
@@ -354,7 +354,7 @@ namespace T_S
             byteData[8] = command;
             byteData = Helper.Append(byteData, xml);
             byteData = Helper.Append(byteData, " ");
-            int len = (int)xml.Length + 1;
+            int len = xml.Length + 1;
             byteData[6] = (byte)(len & 0xFF);
             byteData[7] = (byte)((len >> 8) & 0xFF);
             byteData[byteData.Length - 1] = Helper.CRC8(byteData, byteData.Length - 1);
@@ -405,7 +405,7 @@ namespace T_S
                         }
                         else
                         {
-                            ATMNum |= ((int)b) << 8;
+                            ATMNum |= b << 8;
                             pst = pstatus.WAIT_LEN2;
                         }
                         break;
@@ -416,7 +416,7 @@ namespace T_S
                         }
                         else
                         {
-                            Len = (Len & ~0xFF00) | (((int)b) << 8);
+                            Len = (Len & ~0xFF00) | (b << 8);
                             Len--; //Len содержит кол-во байт кадра данных + 1 байт команды, поэтому вычитаем
                             if (Len < 0)
                                 pst = pstatus.WAIT_STX0;
