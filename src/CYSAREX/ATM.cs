@@ -430,7 +430,7 @@ namespace CYSAREX
         ClosedSuccessful = 0x03,
         CanceledSuccessful = 0x04,
         CanceledWithError = 0x05,
-        NonCriticalFialure = 0x06,
+        NonCriticalFailure = 0x06,
         CancelStarted = 0x07
     }
 }

@@ -112,7 +112,7 @@ namespace QuareVik {
                 // becomes 12, and anything else becomes 0. The same mapping is repeated where
                 // payments are completed. The result is also stored in GData.Transaction, when
                 // there is one.
-                pd.mop_type = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
+                pd.mop_type = t.SessionType == (int)SESSIONTYPE.CashPayment ? 1 : (t.SessionType == (int)SESSIONTYPE.BankCardPayment ? 12 : 0);
                 pd.tariff = (int)t.Amount;
                 if (GData.Transaction != null) { GData.Transaction.MOPType = pd.mop_type; GData.Transaction.Tariff = pd.tariff; }
                 if (curr_summ == -1) pd.payment = (int)t.AcceptedCash;
@@ -562,7 +562,7 @@ namespace QuareVik {
 
             ATMProc.SendAnswer(ti.packnum, ti.command, ti.senderid);
 
-            if (t.SessionState == 1) {
+            if (t.SessionState == (int)SESSIONSTATE.Payment) {
                 LCLayer.PaymentCompleteData pcd = new LCLayer.PaymentCompleteData();
                 pcd.cash_tendered = (int)t.AcceptedCash;
                 DateTime dt = Helper.GetDateTime(t.Datetime).ToUniversalTime();
@@ -571,7 +571,7 @@ namespace QuareVik {
                 pcd.fn_serial = GData.fn_serial;
                 pcd.kkt_serial = GData.kkt_serial;
                 pcd.mop_observe_code = 0;
-                pcd.mop_type = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
+                pcd.mop_type = t.SessionType == (int)SESSIONTYPE.CashPayment ? 1 : (t.SessionType == (int)SESSIONTYPE.BankCardPayment ? 12 : 0);
                 pcd.receipt_number = t.ReceiptNumber;
                 // Status -2 marks a payment still in progress. OnGetLastTransaction reports
                 // completed = 0 only for this status. Writing this record to file means a restart
@@ -611,7 +611,7 @@ namespace QuareVik {
                 // проверка на дублирование транзакции 
                 if (LastCompleteTransaction?.GUID == t?.GUID) {
                     Helper.Error1(logger, "Dublicate transaction " + t?.GUID);
-                } else if ((t.SessionState == 3) || (t.SessionState == 6)) {
+                } else if ((t.SessionState == (int)SESSIONSTATE.ClosedSuccessful) || (t.SessionState == (int)SESSIONSTATE.NonCriticalFailure)) {
                     LCLayer.PaymentCompleteData pcd = new LCLayer.PaymentCompleteData();
                     // Change due is accepted cash minus the requested tariff. Example: 500
                     // accepted against a tariff of 350 gives 150.
@@ -624,7 +624,7 @@ namespace QuareVik {
                     pcd.fn_serial = GData.fn_serial;
                     pcd.kkt_serial = GData.kkt_serial;
                     pcd.mop_observe_code = 0;
-                    int t1 = pcd.mop_type = GData.Transaction.MOPType = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
+                    pcd.mop_type = GData.Transaction.MOPType = t.SessionType == (int)SESSIONTYPE.CashPayment ? 1 : (t.SessionType == (int)SESSIONTYPE.BankCardPayment ? 12 : 0);
                     pcd.receipt_number = t.ReceiptNumber;
                     pcd.status = 0;
                     pcd.tariff = (int)t.Amount;
@@ -668,7 +668,7 @@ namespace QuareVik {
                         Helper.Trace1(logger, "Нет соединения с КП.");
                     }
                 } else
-                if (((t.SessionState == 4) || (t.SessionState == 5)) && ((t.SessionType == 1) || (t.SessionType == 2))) {
+                if (((t.SessionState == (int)SESSIONSTATE.CanceledSuccessful) || (t.SessionState == (int)SESSIONSTATE.CanceledWithError)) && ((t.SessionType == (int)SESSIONTYPE.BankCardPayment) || (t.SessionType == (int)SESSIONTYPE.CashPayment))) {
                     LCLayer.PaymentCompleteData pcd = new LCLayer.PaymentCompleteData();
                     DateTime dt = Helper.GetDateTime(t.Datetime).ToUniversalTime();
                     string strdt = Helper.GetISOTime(dt);
@@ -679,8 +679,8 @@ namespace QuareVik {
                     // A failed or cancelled card session (type 1) reports observe code 4. A cash
                     // session (type 2) reports 105. Deactivation later reads 105 back from the
                     // stored record.
-                    pcd.mop_observe_code = t.SessionType == 1 ? 4 : 105;
-                    int t1 = pcd.mop_type = GData.Transaction.MOPType = t.SessionType == 2 ? 1 : (t.SessionType == 1 ? 12 : 0);
+                    pcd.mop_observe_code = t.SessionType == (int)SESSIONTYPE.BankCardPayment ? 4 : 105;
+                    pcd.mop_type = GData.Transaction.MOPType = t.SessionType == (int)SESSIONTYPE.CashPayment ? 1 : (t.SessionType == (int)SESSIONTYPE.BankCardPayment ? 12 : 0);
                     pcd.status = 1;
                     pcd.transaction_uuid = t.GUID.ToString();
                     pcd.turn_uuid = GData.Turn.UUID;
