@@ -288,7 +288,7 @@ namespace QuareVik {
                         if (b) {
                             LCLayer.OpenTurnFinishedData d = (LCLayer.OpenTurnFinishedData)obj;
                             GData.Turn.UUID = d.turn_uuid;
-                            if (d.turn_index.Count() > 0) GData.Turn.TurnIndex = ((LCLayer.OpenTurnFinishedData)obj).turn_index[0];
+                            if (d.turn_index.Count() > 0) GData.Turn.TurnIndex = d.turn_index[0];
                         }
 
                         b = Helper.ReadXML(typeof(LCLayer.ActivationFinishedDataEx), out obj);
@@ -878,7 +878,7 @@ namespace QuareVik {
             if (FirstStart && ((bool)e)) {
                 object obj;
                 if (Helper.ReadXML(typeof(LCLayer.AtmStateCode), out obj)) GData.ATMStateCode = (LCLayer.AtmStateCode)obj;
-                bool ok = ATMProc.GetDeviceType(DateTime.Now);
+                ATMProc.GetDeviceType(DateTime.Now);
             }
 
             // On disconnect, the controller link stops, the operation and transaction are dropped,
@@ -940,14 +940,10 @@ namespace QuareVik {
                 err = LCLayer.AtmAdapterError.err_unknown;
             }
 
-            if (LCL.Connected && LCL.SendLastOpeningTurnReport(err, answer, lotrd)) {
-
-            } else {
-
-            }
+            if (LCL.Connected) LCL.SendLastOpeningTurnReport(err, answer, lotrd);
         }
         private void LCLayer_OnGetLastClosingTurnReport(object sender, object e) {
-            LCLayer.LastClosingTurnReportData lotrd = new LCLayer.LastClosingTurnReportData();
+            LCLayer.LastClosingTurnReportData lctrd = new LCLayer.LastClosingTurnReportData();
             object xobj;
             bool ok = Helper.ReadXML(typeof(LCLayer.ClosingTurnFinishedData), out xobj);
             string answer = "Ok";
@@ -956,34 +952,30 @@ namespace QuareVik {
             if (ok) {
                 var x = (LCLayer.ClosingTurnFinishedData)xobj;
 
-                lotrd.action_cause = 0;
-                lotrd.cash = x.cash;
-                lotrd.completed = 1;
-                lotrd.ext = x.ext;
-                lotrd.first_sale_receipt_number = x.first_sale_receipt_number;
-                lotrd.fn_serial = x.fn_serial;
-                lotrd.kkt_serial = x.kkt_serial;
-                lotrd.last_sale_receipt_number = x.last_sale_receipt_number;
-                lotrd.money = x.money;
-                lotrd.noncash = x.noncash;
-                lotrd.opening_finished_dt = x.closing_finished_dt;
-                lotrd.opening_started_dt = x.closing_started_dt;
-                lotrd.report_receipt_number = x.report_receipt_number;
-                lotrd.return_cash = x.return_cash;
-                lotrd.return_noncash = x.return_noncash;
-                lotrd.status = x.status;
-                lotrd.turn_index = x.turn_index;
-                lotrd.turn_uuid = x.turn_uuid;
+                lctrd.action_cause = 0;
+                lctrd.cash = x.cash;
+                lctrd.completed = 1;
+                lctrd.ext = x.ext;
+                lctrd.first_sale_receipt_number = x.first_sale_receipt_number;
+                lctrd.fn_serial = x.fn_serial;
+                lctrd.kkt_serial = x.kkt_serial;
+                lctrd.last_sale_receipt_number = x.last_sale_receipt_number;
+                lctrd.money = x.money;
+                lctrd.noncash = x.noncash;
+                lctrd.opening_finished_dt = x.closing_finished_dt;
+                lctrd.opening_started_dt = x.closing_started_dt;
+                lctrd.report_receipt_number = x.report_receipt_number;
+                lctrd.return_cash = x.return_cash;
+                lctrd.return_noncash = x.return_noncash;
+                lctrd.status = x.status;
+                lctrd.turn_index = x.turn_index;
+                lctrd.turn_uuid = x.turn_uuid;
             } else {
                 answer = "Err";
                 err = LCLayer.AtmAdapterError.err_unknown;
             }
 
-            if (LCL.Connected && LCL.SendLastClosingTurnReport(err, answer, lotrd)) {
-
-            } else {
-
-            }
+            if (LCL.Connected) LCL.SendLastClosingTurnReport(err, answer, lctrd);
         }
         private void LCLayer_OnStartOpeningTurn(object sender, object e) {
             string turnid = e.ToString();
