@@ -349,9 +349,7 @@ namespace T_S
         }
         public Boolean Send(byte pack_num, byte command, string xml)
         {
-            byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0xFF, 0x00, 0x5B };
-            byteData[3] = pack_num;
-            byteData[8] = command;
+            byte[] byteData = new byte[] { 0xAA, 0x55, 0xAA, pack_num, 0x00, 0x00, 0xFF, 0x00, command };
             byteData = Helper.Append(byteData, xml);
             byteData = Helper.Append(byteData, " ");
             int len = xml.Length + 1;
